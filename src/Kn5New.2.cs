@@ -109,12 +109,12 @@ namespace AcTools.Kn5Tools {
 
                     /// <summary>
                     /// Turns the SecureString into plain text through NetworkCredential and passes
-                    /// it through GetPlainPassword and DecodeBytes. It then XORs every byte with
+                    /// its Password through FromCutBase64. It then XORs every byte with
                     /// the key's owner name, repeating the name. Callers drop the first four bytes
                     /// before using the rest as the AES key.
                     /// </summary>
                     internal byte[] GetPassword() {
-                        byte[] data = DecodeBytes(GetPlainPassword(new NetworkCredential("", _read)));
+                        byte[] data = ArrayExtension.FromCutBase64(new NetworkCredential("", _read).Password);
 
                         for (int i = 0; i < data.Length; i++) {
                             data[i] = (byte)(data[i] ^ _ownerName[i % _ownerName.Length]);
@@ -150,6 +150,15 @@ namespace AcTools.Kn5Tools {
                         }
                     } catch {
                         return null;
+                    }
+                }
+
+                /// <summary>
+                /// XORs the data in place with the key that Decrypt gave, repeating the key.
+                /// </summary>
+                internal static void ApplyKey(byte[] data, byte[] key) {
+                    for (int i = 0, l = data.Length; i < l; i++) {
+                        data[i] ^= key[i % key.Length];
                     }
                 }
 
@@ -202,7 +211,7 @@ namespace AcTools.Kn5Tools {
             /// null result is stored as an empty array. Decryption is tried only with the default
             /// loader when the reader has an owner.
             /// </summary>
-            private static void ReadTextures(Kn5New kn5, Kn5Reader reader, IKn5TextureLoader loader) {
+            private static void ReadTextures(Kn5New kn5, Reader reader, IKn5TextureLoader loader) {
                 try {
                     var count = reader.ReadInt32();
                     if (count < 0) {
@@ -229,33 +238,33 @@ namespace AcTools.Kn5Tools {
 
                         kn5.Textures[texture.Name] = texture;
                         kn5.TexturesData[texture.Name] = loader.LoadTexture(texture.Name, reader, texture.Length) ?? new byte[0];
-                        if(loader != DefaultKn5TextureLoader.Instance || reader.Owner == null) {
+                        if(loader != DefaultKn5TextureLoader.Instance || reader.Identity == null) {
                             continue;
                         }
 
-                        var digestData = reader.ReadExtra(global::Module.bn<string>(3553409098u), 'k', texture.Name);
-                        var iv = reader.ReadExtra(global::Module.bp<string>(3063256206u), 'i', texture.Name);
-                        var encryptedKey = reader.ReadExtra(global::Module.bl<string>(2557176690u), 'x', texture.Name);
+                        var digestData = reader.GetBonusDataPiece(global::Module.bn<string>(3553409098u), 'k', texture.Name);
+                        var iv = reader.GetBonusDataPiece(global::Module.bp<string>(3063256206u), 'i', texture.Name);
+                        var encryptedKey = reader.GetBonusDataPiece(global::Module.bl<string>(2557176690u), 'x', texture.Name);
                         // Without a digest record the texture is treated as unprotected and keeps
                         // its loaded bytes.
                         if(digestData == null) {
                             continue;
                         }
 
-                        var data = reader.ReadExtra(global::Module.bo<string>(2353309202u), 'd', texture.Name);
+                        var data = reader.GetBonusDataPiece(global::Module.bo<string>(2353309202u), 'd', texture.Name);
                         if(iv == null || encryptedKey == null || data == null) {
                             continue;
                         }
 
-                        var key = Encryption.Decrypt(encryptedKey, iv, BitConverter.ToUInt32(digestData, 0), reader.Owner);
+                        var key = Encryption.Decrypt(encryptedKey, iv, BitConverter.ToUInt32(digestData, 0), reader.Identity);
                         if (key == null) {
                             continue;
                         }
 
-                        // The data array goes through ApplyKey and then UnpackTexture, and the
+                        // The data array goes through ApplyKey and then DecompressZlib, and the
                         // texture length is reset to the size of the result.
                         Encryption.ApplyKey(data, key);
-                        kn5.TexturesData[texture.Name] = UnpackTexture(data);
+                        kn5.TexturesData[texture.Name] = DecompressZlib(data);
                         texture.Length = kn5.TexturesData[texture.Name].Length;
                         reader.Decrypted = true;
                     }
@@ -296,11 +305,41 @@ namespace AcTools.Kn5Tools {
             /// Exceptions from the node loader are not caught here. User data is read only with the
             /// default node loader and a reader that has an owner.
             /// </summary>
-            private static void ReadNodes(Kn5New kn5, Kn5Reader reader, IKn5NodeLoader loader) {
+            private static void ReadNodes(Kn5New kn5, Reader reader, IKn5NodeLoader loader) {
                 kn5.RootNode = loader.LoadNode(reader);
 
-                if(loader == DefaultKn5NodeLoader.Instance && reader.Owner != null) {
+                if(loader == DefaultKn5NodeLoader.Instance && reader.Identity != null) {
                     ReadUserData(reader, kn5.RootNode);
+                }
+            }
+
+            /// <summary>
+            /// The node side of the protected-texture step in ReadTextures: a node whose name has
+            /// the same four records gets its geometry from them, read as one node; a node without
+            /// them keeps what was loaded. Its children follow.
+            /// </summary>
+            private static void ReadUserData(Reader reader, Kn5Node node) {
+                var digestData = reader.GetBonusDataPiece(global::Module.bn<string>(3553409098u), 'k', node.Name);
+                var iv = reader.GetBonusDataPiece(global::Module.bp<string>(3063256206u), 'i', node.Name);
+                var encryptedKey = reader.GetBonusDataPiece(global::Module.bl<string>(2557176690u), 'x', node.Name);
+                var data = reader.GetBonusDataPiece(global::Module.bo<string>(2353309202u), 'd', node.Name);
+                var key = digestData == null || iv == null || encryptedKey == null || data == null ? null
+                        : Encryption.Decrypt(encryptedKey, iv, BitConverter.ToUInt32(digestData, 0), reader.Identity);
+                if (key != null) {
+                    Encryption.ApplyKey(data, key);
+                    using (var nodeReader = new Reader(new MemoryStream(DecompressZlib(data)), true)) {
+                        var decrypted = ((IKn5Reader)nodeReader).ReadNode();
+                        node.Vertices = decrypted.Vertices;
+                        node.Indices = decrypted.Indices;
+                        node.Bones = decrypted.Bones;
+                        node.VerticeWeights = decrypted.VerticeWeights;
+                    }
+
+                    reader.Decrypted = true;
+                }
+
+                foreach (var child in node.Children) {
+                    ReadUserData(reader, child);
                 }
             }
 

@@ -22,18 +22,34 @@ namespace AcTools.Kn5Tools {
 
                 internal uint BonusDataVersion;
 
+                /// <summary>
+                /// Set once a protected texture or node has been decrypted.
+                /// </summary>
+                internal bool Decrypted;
+
+                [CanBeNull]
+                private static Action<string, string> _keyHandler;
+
+                private static void SetHandler(Action<string, string> handler) {
+                    _keyHandler = handler;
+                }
+
+                internal static void RegisterKey(string encodedKey, string ownerName) {
+                    _keyHandler?.Invoke(encodedKey, ownerName);
+                }
+
                 static Reader() {
                     try {
                         var signer = new System.Security.Cryptography.X509Certificates.X509Certificate2(
                                 System.Security.Cryptography.X509Certificates.X509Certificate.CreateFromSignedFile(MainExecutingFile.Location).Handle).RawData;
-                        if (!signer.EqualsTo(Unpack(Convert.FromBase64String(SignerCertificate)))) {
+                        if (!signer.EqualsTo(DecompressDeflate(Convert.FromBase64String(SignerCertificate)))) {
                             return;
                         }
                     } catch {
                         return;
                     }
 
-                    SetHandler(new Action<string, string>(Protection.Handle));
+                    SetHandler(new Action<string, string>(Encryption.LoadKeys));
                 }
 
                 [CanBeNull]
@@ -101,7 +117,7 @@ namespace AcTools.Kn5Tools {
 
                     var checksum = GetChecksum(checksumFile);
                     var piece = GetBonusDataPiece("checksum", 'e', "kn5");
-                    if (piece == null || piece.Length == 0 || Protection.Decode(piece.ToCutBase64(), Identity) != checksum) {
+                    if (piece == null || piece.Length == 0 || Encryption.DecryptData(piece.ToCutBase64(), Identity) != checksum) {
                         Seek(0L, SeekOrigin.Begin);
                         return;
                     }
@@ -112,7 +128,7 @@ namespace AcTools.Kn5Tools {
 
                 internal Reader([NotNull] string filename, bool deactivate = false) : base(filename, 2048) {
                     FindBonusData(filename);
-                    if (!deactivate && new string(ReadChars(6)) != "tweakkn5") {
+                    if (!deactivate && new string(ReadChars(6)) != "modded") {
                         Modified = true;
                     }
                 }
@@ -314,6 +330,72 @@ namespace AcTools.Kn5Tools {
                     }
 
                     return self;
+                }
+
+                Kn5Node IKn5Reader.ReadNode() {
+                    var node = new Kn5Node {
+                        NodeClass = ReadNodeClass(),
+                        Name = ReadString(),
+                        Children = new List<Kn5Node>(ReadInt32()),
+                        Active = ReadBoolean()
+                    };
+
+                    var skinned = node.NodeClass == Kn5NodeClass.SkinnedMesh;
+                    if (node.NodeClass == Kn5NodeClass.Base) {
+                        node.Transform = ReadMatrix();
+                    } else if (node.NodeClass == Kn5NodeClass.Mesh || skinned) {
+                        node.CastShadows = ReadBoolean();
+                        node.IsVisible = ReadBoolean();
+                        node.IsTransparent = ReadBoolean();
+
+                        if (skinned) {
+                            node.Bones = new Kn5Node.Bone[ReadInt32()];
+                            for (var i = 0; i < node.Bones.Length; i++) {
+                                node.Bones[i] = new Kn5Node.Bone {
+                                    Name = ReadString(),
+                                    Transform = ReadMatrix()
+                                };
+                            }
+                        }
+
+                        node.Vertices = new Kn5Node.Vertex[ReadInt32()];
+                        node.VerticeWeights = skinned ? new Kn5Node.VerticeWeight[node.Vertices.Length] : null;
+                        for (var i = 0; i < node.Vertices.Length; i++) {
+                            node.Vertices[i] = new Kn5Node.Vertex {
+                                Position = ReadVector3(),
+                                Normal = ReadVector3(),
+                                TexC = ReadVector2(),
+                                TangentU = ReadVector3()
+                            };
+
+                            if (skinned) {
+                                node.VerticeWeights[i] = new Kn5Node.VerticeWeight {
+                                    Indices = ReadVector4(),
+                                    Weights = ReadVector4()
+                                };
+                            }
+                        }
+
+                        node.Indices = new ushort[ReadInt32()];
+                        for (var i = 0; i < node.Indices.Length; i++) {
+                            node.Indices[i] = ReadUInt16();
+                        }
+
+                        node.MaterialId = ReadUInt32();
+                        node.Layer = ReadUInt32();
+                        if (skinned) {
+                            node.MisteryBytes = ReadBytes(8);
+                            node.IsRenderable = true;
+                        } else {
+                            node.LodIn = ReadSingle();
+                            node.LodOut = ReadSingle();
+                            node.BoundingSphereCenter = ReadVector3();
+                            node.BoundingSphereRadius = ReadSingle();
+                            node.IsRenderable = ReadBoolean();
+                        }
+                    }
+
+                    return node;
                 }
             }
         }

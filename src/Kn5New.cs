@@ -11,12 +11,61 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Numerics;
 using AcTools.Kn5File;
+using JetBrains.Annotations;
 using SharpCompress.Compressors.Deflate;
 
 namespace AcTools.Kn5Tools
 {
     public partial class Kn5New : IKn5 {
+        public const string RootNodeName = "Root";
+        public const string EmptyGenericProvider = "Empty";
+
+        /// <summary>
+        /// The file the model was loaded from: empty for a stream, null for an empty model.
+        /// </summary>
+        [CanBeNull]
+        private readonly string _filename;
+
+        private Kn5New() {}
+
+        private Kn5New(string filename) {
+            _filename = filename;
+        }
+
+        public Kn5Header Header { get; set; }
+        public Dictionary<string, Kn5Texture> Textures { get; set; }
+        public Dictionary<string, byte[]> TexturesData { get; set; }
+        public Dictionary<string, Kn5Material> Materials { get; set; }
+        public Kn5Node RootNode { get; set; }
+        public IKn5TextureLoader TexturesProvider { get; set; }
+        public string GenericProvider { get; set; }
+
+        [NotNull]
+        internal static IKn5Factory CreateFactory() {
+            return new Factory();
+        }
+
+        /// <summary>
+        /// Hands an encoded key and its owner's name to the key handler, where the main program's
+        /// signer has one registered; otherwise the key is dropped.
+        /// </summary>
+        public static void RegisterKey([NotNull] string encodedKey, [NotNull] string ownerName) {
+            Factory.Reader.RegisterKey(encodedKey, ownerName);
+        }
+
+        [NotNull]
+        private static Kn5Node CreateRootNode(string name) {
+            return new Kn5Node {
+                NodeClass = Kn5NodeClass.Base,
+                Name = name,
+                Children = new List<Kn5Node>(),
+                Active = true,
+                Transform = Matrix4x4.Identity
+            };
+        }
+
         private sealed partial class KnWriter : ExtendedBinaryWriter {
             /// <summary>
             /// Writes the common fields and then the payload for the node's class. Only the child
@@ -172,7 +221,7 @@ namespace AcTools.Kn5Tools
             }
         }
 
-        private partial class _Factory : IKn5Factory {
+        private partial class Factory : IKn5Factory {
             IKn5 IKn5Factory.FromFile(string filename, IKn5TextureLoader textureLoader, IKn5MaterialLoader materialLoader,
                     IKn5NodeLoader nodeLoader) {
                 if (!File.Exists(filename)) {
@@ -192,7 +241,7 @@ namespace AcTools.Kn5Tools
                 nodeLoader = nodeLoader ?? DefaultKn5NodeLoader.Instance;
                 nodeLoader.OnNewKn5(filename);
 
-                using (var reader = new KnReader(filename, false)) {
+                using (var reader = new Reader(filename, false)) {
                     ReadHeader(kn5, reader);
                     ReadTextures(kn5, reader, textureLoader);
 
@@ -207,7 +256,7 @@ namespace AcTools.Kn5Tools
                     // "KN5" is chosen only with default material and node loaders and no custom
                     // data. Any other combination, including a skipping loader, gives
                     // "OriginalKn5".
-                    kn5.GenericProvider = !reader.HasCustomData && materialLoader == DefaultKn5MaterialLoader.Instance &&
+                    kn5.GenericProvider = !reader.Modified && materialLoader == DefaultKn5MaterialLoader.Instance &&
                             nodeLoader == DefaultKn5NodeLoader.Instance ? "KN5" : "OriginalKn5";
 
                     return kn5;
@@ -228,7 +277,7 @@ namespace AcTools.Kn5Tools
                 nodeLoader = nodeLoader ?? DefaultKn5NodeLoader.Instance;
                 nodeLoader.OnNewKn5(string.Empty);
 
-                using (var reader = new KnReader(entry, false)) {
+                using (var reader = new Reader(entry, false)) {
                     ReadHeader(kn5, reader);
                     ReadTextures(kn5, reader, textureLoader);
 
@@ -238,7 +287,7 @@ namespace AcTools.Kn5Tools
                     }
 
                     kn5.TexturesProvider = textureLoader;
-                    kn5.GenericProvider = !reader.HasCustomData && materialLoader == DefaultKn5MaterialLoader.Instance &&
+                    kn5.GenericProvider = !reader.Modified && materialLoader == DefaultKn5MaterialLoader.Instance &&
                             nodeLoader == DefaultKn5NodeLoader.Instance ? "KN5" : "OriginalKn5";
 
                     return kn5;
@@ -267,7 +316,7 @@ namespace AcTools.Kn5Tools
                 };
             }
 
-            private static void ReadHeader(Kn5New kn5, KnReader reader) {
+            private static void ReadHeader(Kn5New kn5, Reader reader) {
                 kn5.Header = reader.ReadHeader();
             }
 
