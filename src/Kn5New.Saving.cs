@@ -86,7 +86,7 @@ namespace AcTools.Kn5Tools {
         /// </summary>
         private void CopyTextures(string texturesFolder) {
             Directory.CreateDirectory(texturesFolder);
-            var provider = (IKn5TextureProvider)new SkippingTextureLoader(_filename);
+            IKn5TextureProvider provider = new SkippingTextureLoader(_filename);
             foreach (var name in Textures.Keys) {
                 var filename = Path.Combine(texturesFolder, name);
                 if (TexturesData.TryGetValue(name, out var data) && data.Length > 0) {

@@ -100,10 +100,8 @@ namespace AcTools.Kn5Tools
                         }
 
                         Write(node.Indices.Length);
-                        var indices = node.Indices;
-                        for (var i = 0; i < indices.Length; i++) {
-                            var value = indices[i];
-                            Write(value);
+                        for (var i = 0; i < node.Indices.Length; i++) {
+                            Write(node.Indices[i]);
                         }
 
                         // The mesh block ends with LOD, bounding sphere and renderable fields. The
@@ -147,10 +145,8 @@ namespace AcTools.Kn5Tools
                         }
 
                         Write(node.Indices.Length);
-                        indices = node.Indices;
-                        for (var i = 0; i < indices.Length; i++) {
-                            var value = indices[i];
-                            Write(value);
+                        for (var i = 0; i < node.Indices.Length; i++) {
+                            Write(node.Indices[i]);
                         }
 
                         Write(node.MaterialId);
@@ -343,8 +339,7 @@ namespace AcTools.Kn5Tools
                 using (var destination = new MemoryStream()) {
                     // ZlibStream expects the zlib header and Adler-32 trailer around the deflate
                     // data.
-                    using (var dstream = new SharpCompress.Compressors.Deflate.ZlibStream(
-                            source, SharpCompress.Compressors.CompressionMode.Decompress)) {
+                    using (var dstream = new ZlibStream(source, SharpCompress.Compressors.CompressionMode.Decompress)) {
                         dstream.CopyTo(destination);
                     }
                     return destination.ToArray();
